@@ -17,20 +17,16 @@ namespace NeonPlay.Json
     /// <summary>Writes and reads objects as JSON.</summary>
     public static class JsonDotNetHelper
     {
-        /// <summary>Writes the object as JSON.</summary>
+        /// <summary>Writes the object as compact JSON, nulls included (the only form that the game asks for).</summary>
         public static string SerialiseObject(object value, bool indented, JsonTypeHandling typeHandling, bool ignoreNullValues)
         {
-            JsonSerializerSettings settings = CreateSettings(typeHandling);
-            settings.NullValueHandling = ignoreNullValues ? NullValueHandling.Ignore : NullValueHandling.Include;
-            return JsonConvert.SerializeObject(value, indented ? Formatting.Indented : Formatting.None, settings);
+            return JsonConvert.SerializeObject(value, CreateSettings(typeHandling));
         }
 
-        /// <summary>Reads the object from JSON; strict fails on a member that T does not have.</summary>
+        /// <summary>Reads the object from JSON.</summary>
         public static T DeserialiseObject<T>(string json, bool strict, JsonTypeHandling typeHandling)
         {
-            JsonSerializerSettings settings = CreateSettings(typeHandling);
-            settings.MissingMemberHandling = strict ? MissingMemberHandling.Error : MissingMemberHandling.Ignore;
-            return JsonConvert.DeserializeObject<T>(json, settings);
+            return JsonConvert.DeserializeObject<T>(json, CreateSettings(typeHandling));
         }
 
         private static JsonSerializerSettings CreateSettings(JsonTypeHandling typeHandling)

@@ -1,6 +1,6 @@
 // Stand-in for the NeonPlay framework's REST manager: hands on to RestSharp for real HTTP, with bodies and responses
 // written and read by the JSON serialiser given. There is no frame loop here, so it calls back before Send returns.
-// The setting NEONPLAY_REST_REDIRECT ("FROM=TO", pairs split by ';') points a client whose url starts with FROM at TO.
+// The setting NEONPLAY_REST_REDIRECT ("FROM=TO") points a client whose url starts with FROM at TO.
 using System;
 using RestSharp;
 
@@ -37,7 +37,7 @@ namespace NeonPlay.Networking
         /// <summary>A client of one base url.</summary>
         public interface IClient
         {
-            /// <summary>Sets the serialiser that the client's requests write and read with.</summary>
+            /// <summary>Sets the serialiser of the client's requests.</summary>
             void AddResponseSerialiser(JsonSerialiserCommon serialiser);
 
             /// <summary>Creates a request of a resource below the base url.</summary>
@@ -62,7 +62,7 @@ namespace NeonPlay.Networking
             /// <summary>Sends the request; onResponse gets the response, then onDone is called.</summary>
             void Send(Action<IResponse> onResponse, Action onDone);
 
-            /// <summary>Sends the request; onResponse gets the response with its data (the raw bytes for byte[]), then onDone is called.</summary>
+            /// <summary>Sends the request; onResponse gets the response and its data (raw for byte[]), then onDone is called.</summary>
             void Send<TData>(Action<IResponse<TData>> onResponse, Action onDone);
         }
 
@@ -93,13 +93,10 @@ namespace NeonPlay.Networking
         /// <summary>Creates a client of the base url, redirected by the setting.</summary>
         public IClient CreateClient(string baseUrl, SubSystem subSystem, bool asynchronous)
         {
-            foreach (string pair in (Environment.GetEnvironmentVariable(RedirectSetting) ?? string.Empty).Split(';'))
+            string[] urls = (Environment.GetEnvironmentVariable(RedirectSetting) ?? string.Empty).Split('=', 2);
+            if (urls.Length == 2 && baseUrl.StartsWith(urls[0], StringComparison.Ordinal))
             {
-                string[] urls = pair.Split('=', 2);
-                if (urls.Length == 2 && baseUrl.StartsWith(urls[0], StringComparison.Ordinal))
-                {
-                    baseUrl = urls[1] + baseUrl.Substring(urls[0].Length);
-                }
+                baseUrl = urls[1] + baseUrl.Substring(urls[0].Length);
             }
 
             return new Client(new RestClient(baseUrl));

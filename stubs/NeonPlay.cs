@@ -1,5 +1,4 @@
-// Stand-in for the maker's NeonPlay framework (its managers, initialiser, operations, collections, serialisation
-// attributes, data and localisation types, and asset loading): only the members that the game's scripts call.
+// Stand-in for the maker's NeonPlay framework (core, collections, data, localisation, assets): called members only.
 using System;
 using System.Collections.Generic;
 
@@ -141,7 +140,6 @@ namespace NeonPlay
     }
 
     /// <summary>The JSON name of a field.</summary>
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public class SerialiseNameAttribute : Attribute
     {
         /// <summary>The JSON name.</summary>
@@ -155,13 +153,11 @@ namespace NeonPlay
     }
 
     /// <summary>A member left out of JSON.</summary>
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public sealed class SerialiseIgnoreAttribute : Attribute
     {
     }
 
     /// <summary>An enumeration field written as its value's name.</summary>
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public sealed class SerialiseEnumerationAsStringAttribute : SerialiseNameAttribute
     {
         /// <summary>True to write the name starting in lower case.</summary>

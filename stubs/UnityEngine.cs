@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine, UnityEngine.Analytics): only the members that the game's scripts call.
-// Unity itself is not rebuilt: resources are the files that the build copies into Resources/ beside the program,
-// player prefs are kept in a file in the persistent data folder, and analytics events are written to the log.
+// Stand-in for the Unity engine and Unity Analytics: called members only. Resources are the files copied to Resources/
+// beside the program, player prefs a file in the persistent data folder; analytics events go to the log.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -61,7 +60,7 @@ namespace UnityEngine
                 return new T[0];
             }
 
-            return Directory.GetFiles(directory).OrderBy(file => file).Select(file => new TextAsset(file)).OfType<T>().ToArray();
+            return Directory.GetFiles(directory).Select(file => new TextAsset(file)).OfType<T>().ToArray();
         }
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for the native web view plugin. A device's overlay is not rebuilt: it checks that the page is there, says
-// what it would show, and has a member for each thing that the device would report, so that a host can play the device.
+// Stand-in for the native web view plugin: it checks that the page is there and says what it would show; a member for
+// each thing that the device would report lets a host play the device.
 using System;
 using System.IO;
 
