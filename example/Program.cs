@@ -32,7 +32,7 @@ public static class Program
             });
         });
 
-        if (args.Length > 1 && nadsManager.SessionStarted)
+        if (args.Length > 1)
         {
             try
             {

@@ -67,6 +67,12 @@ namespace Template.Tests
 
             PlayerPrefs.SetInt("NADS_ConnectDay", 0);
             Assert.Equal(150, StartSession(ApiKey).GameScore);
+
+            // A restart the same day starts no session: a higher score is kept but not sent
+            NadsManager sameDay = StartSession(ApiKey);
+            sameDay.GameScore = 200;
+            Assert.Equal(200, sameDay.GameScore);
+            Assert.Equal(3, server.Requests.Count);
         }
 
         [Fact]

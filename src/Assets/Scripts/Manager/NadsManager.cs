@@ -229,11 +229,16 @@ namespace Template
 		}
 		
 		/// <summary>
-		/// Send the score to the server
+		/// Send the score to the server, once a session has started today
 		/// </summary>
 		/// <param name="score">Score.</param>
 		private void SendScore(int score)
 		{
+			if (!SessionStarted)
+			{
+				return;
+			}
+
 			ScoreRequest request = new ScoreRequest(score);
 			SendRequest("api/1.0/score", RestManager.RequestMethod.Post, body: request);
 		}
