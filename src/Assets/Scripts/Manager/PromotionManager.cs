@@ -138,9 +138,7 @@ namespace Template
 		/// <param name="storeUrl">Store URL supplied by the NAD server.</param>
 		private string ConvertStoreUrl(string storeUrl)
 		{
-		    string newUrl = storeUrl;
-
-		    return newUrl;
+		    return storeUrl;
 		}
 
 		/// <summary>
